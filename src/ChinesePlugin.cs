@@ -86,7 +86,7 @@ namespace PeakSentinel.Chinese
                 BlacklistAuditCompat.Apply(_harmony, ModAccess.ModAssembly, Logger);
                 OriginalItemSwitchCompat.Apply(_harmony, ModAccess.ModAssembly, Logger);
                 InventoryMessageCompat.Apply(_harmony, ModAccess.ModAssembly, Logger);
-                ConfigComments.Localize();
+                if (!Language.English) ConfigComments.Localize();
             }
             catch (Exception exception)
             {

@@ -51,7 +51,7 @@ namespace PeakSentinel.Chinese
 
         // Item.GetName(), else the game's own localization key NAME_<prefab>; anything that comes back
         // as an LOC placeholder or is identical to the input name is no localization and answers null
-        private static string Resolve(string name)
+        internal static string Resolve(string name)
         {
             string value;
             if (Cache.TryGetValue(name, out value)) return value;
