@@ -36,55 +36,58 @@ namespace PeakSentinel.Detection
         }
     }
 
+    // What the harm audits share: the guard they hand harm to and the detection settings.
+    public abstract class HarmAudit
+    {
+        protected readonly VictimGuard Guard;
+        protected readonly DetectionSettings Settings;
+
+        protected HarmAudit(VictimGuard guard, DetectionSettings settings)
+        {
+            Guard = guard;
+            Settings = settings;
+        }
+    }
+
     // Rule: knocking down (RPCA_Fall) or stunning (RPCA_PassOut) another player's character is harm,
     // handed to VictimGuard; nothing is checked while HarmToOthers is off.
-    public sealed class KnockdownAudit
+    public sealed class KnockdownAudit : HarmAudit
     {
-        private readonly VictimGuard _guard;
-        private readonly DetectionSettings _settings;
-
-        public KnockdownAudit(VictimGuard guard, DetectionSettings settings)
+        public KnockdownAudit(VictimGuard guard, DetectionSettings settings) : base(guard, settings)
         {
-            _guard = guard;
-            _settings = settings;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Inspect(RpcCall call)
         {
             var victim = Victims.Of(call);
-            if (victim == null || !_settings.HarmToOthers.Value) return true;
+            if (victim == null || !Settings.HarmToOthers.Value) return true;
             bool fall = call.Method == "RPCA_Fall";
-            return _guard.Refuse(call.Sender, call, Category.Cheats, fall ? "击倒其他玩家" : "击晕其他玩家",
-                (fall ? "knocked down " : "stunned ") + Victims.NameOf(victim), _settings.BlockHarmToOthers.Value, victim, null);
+            return Guard.Refuse(call.Sender, call, Category.Cheats, fall ? "击倒其他玩家" : "击晕其他玩家",
+                (fall ? "knocked down " : "stunned ") + Victims.NameOf(victim), Settings.BlockHarmToOthers.Value, victim, null);
         }
     }
 
     // Rule: any force on another player's character is a push, handed to VictimGuard.
-    public sealed class PushAudit
+    public sealed class PushAudit : HarmAudit
     {
-        private readonly VictimGuard _guard;
-        private readonly DetectionSettings _settings;
-
-        public PushAudit(VictimGuard guard, DetectionSettings settings)
+        public PushAudit(VictimGuard guard, DetectionSettings settings) : base(guard, settings)
         {
-            _guard = guard;
-            _settings = settings;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Inspect(RpcCall call)
         {
             var victim = Victims.Of(call);
-            if (victim == null || !_settings.HarmToOthers.Value) return true;
-            return _guard.Refuse(call.Sender, call, Category.Cheats, "推搡其他玩家", "pushed " + Victims.NameOf(victim),
-                _settings.BlockHarmToOthers.Value, victim, null);
+            if (victim == null || !Settings.HarmToOthers.Value) return true;
+            return Guard.Refuse(call.Sender, call, Category.Cheats, "推搡其他玩家", "pushed " + Victims.NameOf(victim),
+                Settings.BlockHarmToOthers.Value, victim, null);
         }
     }
 
     // Rule: killing (RPCA_Die) or zombifying (RPCA_Zombify) another player's character, or flinging it
     // with a force of 1500 or more, is harm handed to VictimGuard.
-    public sealed class ControlAudit
+    public sealed class ControlAudit : HarmAudit
     {
         public const float FlingForce = 1500f;
 
@@ -95,28 +98,23 @@ namespace PeakSentinel.Detection
             { "RPCA_AddForceToBodyPart", "flung" }
         };
 
-        private readonly VictimGuard _guard;
-        private readonly DetectionSettings _settings;
-
-        public ControlAudit(VictimGuard guard, DetectionSettings settings)
+        public ControlAudit(VictimGuard guard, DetectionSettings settings) : base(guard, settings)
         {
-            _guard = guard;
-            _settings = settings;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Inspect(RpcCall call)
         {
             var victim = Victims.Of(call);
-            if (victim == null || !_settings.HarmToOthers.Value) return true;
+            if (victim == null || !Settings.HarmToOthers.Value) return true;
             string name = Victims.NameOf(victim);
-            bool block = _settings.BlockHarmToOthers.Value;
+            bool block = Settings.BlockHarmToOthers.Value;
             if (call.Method == "RPCA_Zombify")
-                return _guard.Refuse(call.Sender, call, Category.Cheats, "僵尸化或石化其他玩家", "zombified " + name, block, victim, () => victim.isZombie = false);
+                return Guard.Refuse(call.Sender, call, Category.Cheats, "僵尸化或石化其他玩家", "zombified " + name, block, victim, () => victim.isZombie = false);
             if (call.Method == "RPCA_Die")
-                return _guard.Refuse(call.Sender, call, Category.Cheats, "击杀其他玩家", Actions[call.Method] + " " + name, block, victim, null);
+                return Guard.Refuse(call.Sender, call, Category.Cheats, "击杀其他玩家", Actions[call.Method] + " " + name, block, victim, null);
             if (Victims.Force(call) < FlingForce) return true;
-            return _guard.Refuse(call.Sender, call, Category.Cheats, "击飞其他玩家", Actions[call.Method] + " " + name, block, victim, null);
+            return Guard.Refuse(call.Sender, call, Category.Cheats, "击飞其他玩家", Actions[call.Method] + " " + name, block, victim, null);
         }
     }
 
