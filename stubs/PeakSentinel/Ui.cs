@@ -253,7 +253,7 @@ namespace PeakSentinel.Ui
                 {
                     int actor = player.ActorNumber;
                     var button = _ui.Button(_list, string.Empty, () => _profile.Show(actor));
-                    _rowViews[actor] = row = new PlayerRowView(button.gameObject, button.GetComponentInChildren<TMP_Text>());
+                    _rowViews[actor] = row = new PlayerRowView(button.gameObject, button.GetComponentInChildren<TMP_Text>(true));
                 }
                 row.Name.text = "<noparse>" + player.NickName + "</noparse>";
             }
