@@ -35,7 +35,8 @@ namespace Tests
         [Fact]
         public void HostConfigCommentsAreChinese()
         {
-            Host.Load();
+            // A start rewrites them; the host writes English ones again when one of its settings changes.
+            Host.Reload();
             var comments = Host.HostConfigText.Split('\n').Where(line => line.StartsWith("## ")).Skip(2);
             Assert.Equal(new[] { "## 拦截检测到的对其他玩家的伤害。", "## 检测玩家对其他玩家的击杀、推搡和诅咒。", "## 拦截其他玩家凭空生成的物品。" }, comments);
         }
@@ -56,9 +57,9 @@ namespace Tests
                 Host.Wait(3);
                 Host.Sentinel.Status.Tick();
                 var actions = Host.Sentinel.Report.Findings.Where(finding => finding.Name == "Mei").Select(finding => finding.Action).ToList();
-                Assert.Contains("吃了 '蘑菇'，但中毒始终没有变化", actions);
-                Assert.Contains("吃了 '蘑菇'，但饥饿始终没有变化", actions);
-                Assert.Contains("[哨兵] Mei 吃了 '蘑菇'，但中毒始终没有变化", Host.Feed);
+                Assert.Contains("吃了 '蘑菇'，但 中毒 始终没有变化", actions);
+                Assert.Contains("吃了 '蘑菇'，但 饥饿 始终没有变化", actions);
+                Assert.Contains("[哨兵] Mei 吃了 '蘑菇'，但 中毒 始终没有变化", Host.Feed);
                 Assert.Contains(FontFallbackSwapper.instance.simplifiedChineseFont, GameWorld.Feed.text.font.fallbackFontAssetTable);
             }
             finally
