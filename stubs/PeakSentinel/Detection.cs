@@ -25,8 +25,7 @@ namespace PeakSentinel.Detection
 
         internal static string NameOf(Character character)
         {
-            var view = character.photonView;
-            return view == null || view.Owner == null ? character.name : view.Owner.NickName;
+            return character.photonView.Owner.NickName;
         }
 
         // A force call's strength: argument 0 of RPCA_AddForceAtPosition, else the larger of arguments 1 and 2.
@@ -132,7 +131,7 @@ namespace PeakSentinel.Detection
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Inspect(RpcCall call)
         {
-            if (call.Sender == null || call.Sender.IsMasterClient) return true;
+            if (call.Sender.IsMasterClient) return true;
             _report.Add(call.Sender, Kind.Blocked, Category.Cheats, "spawned a resource '" + call.Argument(0) + "'", "refused");
             return false;
         }
@@ -151,7 +150,7 @@ namespace PeakSentinel.Detection
 
         public void Inspect(Player creator, GameObject created)
         {
-            if (!PhotonNetwork.IsMasterClient || creator == null || creator.IsMasterClient || created == null || created.GetComponent<Item>() == null) return;
+            if (!PhotonNetwork.IsMasterClient || creator.IsMasterClient || created.GetComponent<Item>() == null) return;
             ReportSpawn(creator, created, true, "from nothing");
         }
 
@@ -192,6 +191,7 @@ namespace PeakSentinel.Detection
                 Expect(action.statusType, character, item.name.Replace("(Clone)", string.Empty).Trim());
         }
 
+        // The game changes one of the character's statuses.
         public void StatusChanged(Character character, CharacterAfflictions.STATUSTYPE status)
         {
             _pending.RemoveAll(expectation => expectation.Character == character && expectation.Status == status);
@@ -203,8 +203,7 @@ namespace PeakSentinel.Detection
             {
                 if (Time.time - expectation.Since < WaitSeconds) continue;
                 _pending.Remove(expectation);
-                var view = expectation.Character == null ? null : expectation.Character.photonView;
-                _report.Add(view == null ? null : view.Owner, Kind.Suspicious, Category.Cheats,
+                _report.Add(expectation.Character.photonView.Owner, Kind.Suspicious, Category.Cheats,
                     "ate '" + expectation.Item + "' but " + expectation.Status + " never changed", string.Empty);
             }
         }
@@ -294,12 +293,12 @@ namespace PeakSentinel.Detection.Flight
 
         public void Mark(Character character, string reason)
         {
-            if (character != null) _marks[character] = reason;
+            _marks[character] = reason;
         }
 
         public string ReasonOf(Character character)
         {
-            return character != null && _marks.TryGetValue(character, out var reason) ? reason : null;
+            return _marks.TryGetValue(character, out var reason) ? reason : null;
         }
     }
 
@@ -319,7 +318,7 @@ namespace PeakSentinel.Detection.Flight
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string ReasonFor(Character character)
         {
-            return character == null ? null : _environment.ReasonOf(character) ?? _ascent.MovementCause(character);
+            return _environment.ReasonOf(character) ?? _ascent.MovementCause(character);
         }
     }
 
@@ -340,8 +339,7 @@ namespace PeakSentinel.Detection.Flight
         {
             string reason = _exemptions.ReasonFor(character);
             if (reason != null || airborneSeconds <= 3f) return reason;
-            var view = character.photonView;
-            _report.Add(view == null ? null : view.Owner, Kind.Suspicious, Category.Cheats, "flew for " + airborneSeconds.ToString("0") + " s", string.Empty);
+            _report.Add(character.photonView.Owner, Kind.Suspicious, Category.Cheats, "flew for " + airborneSeconds.ToString("0") + " s", string.Empty);
             return null;
         }
     }
@@ -355,13 +353,13 @@ namespace PeakSentinel.Compat
     {
         public bool FinalAscentRun
         {
-            get { return PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.CustomProperties["TFA"] is bool run && run; }
+            get { return PhotonNetwork.CurrentRoom.CustomProperties["TFA"] is bool run && run; }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string MovementCause(Character character)
         {
-            if (!FinalAscentRun || character == null) return null;
+            if (!FinalAscentRun) return null;
             return string.Equals(PhotonNetwork.CurrentRoom.CustomProperties["APOW"] as string, "wind", StringComparison.OrdinalIgnoreCase) ? "True Final Ascent: wind" : null;
         }
     }

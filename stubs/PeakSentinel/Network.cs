@@ -22,7 +22,7 @@ namespace PeakSentinel.Network
             Method = method;
             Sender = sender;
             View = view;
-            Arguments = arguments ?? new object[0];
+            Arguments = arguments;
         }
 
         public string Method { get; }
@@ -40,8 +40,7 @@ namespace PeakSentinel.Network
         {
             object value = Argument(index);
             if (value is Vector3 vector) return vector.magnitude;
-            try { return value == null ? 0f : Math.Abs(Convert.ToSingle(value)); }
-            catch (Exception) { return 0f; }
+            return value == null ? 0f : Math.Abs(Convert.ToSingle(value));
         }
     }
 
@@ -66,7 +65,7 @@ namespace PeakSentinel.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Inspect(Hashtable rpc, Player sender)
         {
-            if (rpc == null || sender == null || sender.IsLocal) return true;
+            if (sender.IsLocal) return true;
             string method = MethodOf(rpc);
             if (method == null || !_owners.TryGetValue(method, out var audits)) return true;
             var call = new RpcCall(method, sender, rpc[(byte)0] is int id ? PhotonView.Find(id) : null, rpc[(byte)4] as object[]);

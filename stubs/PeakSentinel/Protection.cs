@@ -33,7 +33,7 @@ namespace PeakSentinel.Protection
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Inspect(RpcCall call)
         {
-            if (call.View == null || !call.View.IsMine || call.Sender == null || call.Sender.IsLocal || _report.Trust.IsTrusted(call.Sender)) return true;
+            if (call.View == null || !call.View.IsMine || _report.Trust.IsTrusted(call.Sender)) return true;
             if (call.Method == "OnPickupAccepted" && Time.time - _requested <= RequestSeconds) return true;
             _report.Add(call.Sender, Kind.Blocked, Category.Items, "forced an item pickup on " + PhotonNetwork.LocalPlayer.NickName, "refused");
             return false;
@@ -54,7 +54,7 @@ namespace PeakSentinel.Protection
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Refuse(Player culprit, RpcCall call, Category category, string tag, string action, bool block, Character victim, Action repair)
         {
-            if (culprit == null || _report.Trust.IsTrusted(culprit)) return true;
+            if (_report.Trust.IsTrusted(culprit)) return true;
             _report.Refuse(culprit, category, tag, action, block, repair);
             return !block;
         }

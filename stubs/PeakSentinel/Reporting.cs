@@ -49,17 +49,17 @@ namespace PeakSentinel.Reporting
 
         public bool IsTrusted(Player player)
         {
-            return player != null && !string.IsNullOrEmpty(player.UserId) && _trusted.Contains(player.UserId);
+            return _trusted.Contains(player.UserId);
         }
 
         public void Trust(Player player)
         {
-            if (player != null && !string.IsNullOrEmpty(player.UserId)) _trusted.Add(player.UserId);
+            _trusted.Add(player.UserId);
         }
 
         public void Distrust(Player player)
         {
-            if (player != null && player.UserId != null) _trusted.Remove(player.UserId);
+            _trusted.Remove(player.UserId);
         }
     }
 

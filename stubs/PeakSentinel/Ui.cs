@@ -1,7 +1,6 @@
 // Stand-in for the host mod's window, written for this project: not the mod's code.
 // The game's F6 opens the window; its pages are built the first time it opens.
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using PeakSentinel.Reporting;
@@ -41,7 +40,7 @@ namespace PeakSentinel.Ui
 
         public Transform Page(int index)
         {
-            return _pages == null ? null : _pages[index];
+            return _pages[index];
         }
 
         // F6.
@@ -154,7 +153,7 @@ namespace PeakSentinel.Ui
             var toggle = row.GetComponent<UnityEngine.UI.Toggle>();
             toggle.targetGraphic = box.GetComponent<Image>();
             toggle.SetIsOnWithoutNotify(on);
-            if (changed != null) toggle.onValueChanged.AddListener(changed);
+            toggle.onValueChanged.AddListener(changed);
             return toggle;
         }
 
@@ -170,7 +169,7 @@ namespace PeakSentinel.Ui
         }
     }
 
-    // Ties a switch to a setting both ways.
+    // Ties a switch to a setting: flipping the switch sets the setting.
     public sealed class SettingsBinder
     {
         private readonly SentinelUi _ui;
@@ -182,9 +181,7 @@ namespace PeakSentinel.Ui
 
         public UnityEngine.UI.Toggle Bind(Transform parent, string label, ConfigEntry<bool> entry)
         {
-            var toggle = _ui.Toggle(parent, label, 18f, entry.Value, value => entry.Value = value);
-            entry.SettingChanged += (sender, args) => toggle.SetIsOnWithoutNotify(entry.Value);
-            return toggle;
+            return _ui.Toggle(parent, label, 18f, entry.Value, value => entry.Value = value);
         }
 
         public UnityEngine.UI.Toggle BindPair(Transform parent, string label, ConfigEntry<bool> first, string secondLabel, ConfigEntry<bool> second, float width)
@@ -213,17 +210,15 @@ namespace PeakSentinel.Ui
 
     public sealed class PlayerRowView
     {
-        public PlayerRowView(GameObject root, TMP_Text name)
+        public PlayerRowView(TMP_Text name)
         {
-            Root = root;
             Name = name;
         }
 
-        public GameObject Root { get; }
         public TMP_Text Name { get; }
     }
 
-    // One row for each player in the room; a click shows the player's profile.
+    // One row for each player in the room (players only join here); a click shows the player's profile.
     public sealed class PlayerListView
     {
         private readonly Dictionary<int, PlayerRowView> _rowViews = new Dictionary<int, PlayerRowView>();
@@ -241,19 +236,13 @@ namespace PeakSentinel.Ui
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Refresh()
         {
-            var players = PhotonNetwork.PlayerList;
-            foreach (var actor in _rowViews.Keys.Where(actor => players.All(player => player.ActorNumber != actor)).ToList())
-            {
-                Object.Destroy(_rowViews[actor].Root);
-                _rowViews.Remove(actor);
-            }
-            foreach (var player in players)
+            foreach (var player in PhotonNetwork.PlayerList)
             {
                 if (!_rowViews.TryGetValue(player.ActorNumber, out var row))
                 {
                     int actor = player.ActorNumber;
                     var button = _ui.Button(_list, string.Empty, () => _profile.Show(actor));
-                    _rowViews[actor] = row = new PlayerRowView(button.gameObject, button.GetComponentInChildren<TMP_Text>(true));
+                    _rowViews[actor] = row = new PlayerRowView(button.GetComponentInChildren<TMP_Text>(true));
                 }
                 row.Name.text = "<noparse>" + player.NickName + "</noparse>";
             }
@@ -271,7 +260,7 @@ namespace PeakSentinel.Ui
 
         public Player Find(int actor)
         {
-            return PhotonNetwork.CurrentRoom == null ? null : PhotonNetwork.CurrentRoom.GetPlayer(actor);
+            return PhotonNetwork.CurrentRoom.GetPlayer(actor);
         }
 
         public void Trust(Player player)
@@ -328,7 +317,6 @@ namespace PeakSentinel.Ui
         private void OnTrustChanged(bool on)
         {
             var player = _actions.Find(Actor);
-            if (player == null) return;
             if (on) _actions.Trust(player);
             else _actions.Distrust(player);
             Refresh();
@@ -366,11 +354,9 @@ namespace PeakSentinel.Ui.Pages
     {
         public PlayersPage(PageContext context, Transform page)
         {
-            Profile = new PlayerProfileView(context.Ui, page, context.Report);
-            List = new PlayerListView(context.Ui, page, Profile);
+            List = new PlayerListView(context.Ui, page, new PlayerProfileView(context.Ui, page, context.Report));
         }
 
-        public PlayerProfileView Profile { get; }
         public PlayerListView List { get; }
     }
 

@@ -3,6 +3,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -16,23 +17,18 @@ namespace BepInEx.Configuration
     /// </summary>
     public class ConfigFile
     {
-        private readonly object _lock = new object();
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin _ownerMetadata;
 
         /// <summary>Reads the file if it exists; otherwise, with saveOnInit, writes it.</summary>
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
-            if (string.IsNullOrEmpty(configPath))
-            {
-                throw new ArgumentException("The settings file's path must be given.", nameof(configPath));
-            }
-            ConfigFilePath = Path.GetFullPath(configPath);
+            ConfigFilePath = configPath;
             _ownerMetadata = ownerMetadata;
-            if (File.Exists(ConfigFilePath))
+            if (File.Exists(configPath))
             {
-                Reload();
+                Read();
             }
             else if (saveOnInit)
             {
@@ -42,164 +38,49 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>When true (the default), binding a new setting or changing a value saves the file.</summary>
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        /// <summary>The bound settings.</summary>
-        public ICollection<ConfigDefinition> Keys
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return _entries.Keys.ToList();
-                }
-            }
-        }
-
-        public ConfigEntryBase this[ConfigDefinition key]
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return _entries[key];
-                }
-            }
-        }
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (_lock)
-            {
-                return _entries.ContainsKey(key);
-            }
-        }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-        {
-            return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
+            return Bind(section, key, defaultValue, new ConfigDescription(description, null));
         }
 
-        /// <summary>
-        /// Binds a setting. A setting already bound is answered as it is; a new one takes the value
-        /// read from the file (the default when that does not parse) and, with SaveOnConfigSet,
-        /// saves the file.
-        /// </summary>
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        /// <summary>Binds a setting: it takes the value read from the file, if any, and the file is saved.</summary>
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (configDefinition == null)
+            var definition = new ConfigDefinition(section, key);
+            T value = defaultValue;
+            if (_orphans.Remove(definition, out string stored))
             {
-                throw new ArgumentNullException(nameof(configDefinition));
+                value = (T)Convert.ChangeType(stored, typeof(T), CultureInfo.InvariantCulture);
             }
-            ConfigEntry<T> entry;
-            lock (_lock)
-            {
-                ConfigEntryBase existing;
-                if (_entries.TryGetValue(configDefinition, out existing))
-                {
-                    entry = existing as ConfigEntry<T>;
-                    if (entry == null)
-                    {
-                        throw new ArgumentException("Setting " + configDefinition + " is already bound with type " + existing.SettingType.Name + ".");
-                    }
-                    return entry;
-                }
-
-                entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
-                string stored;
-                if (_orphans.TryGetValue(configDefinition, out stored))
-                {
-                    // Read from the file: take its value without firing events or saving.
-                    bool save = SaveOnConfigSet;
-                    SaveOnConfigSet = false;
-                    try
-                    {
-                        entry.SetSerializedValue(stored);
-                    }
-                    finally
-                    {
-                        SaveOnConfigSet = save;
-                    }
-                    _orphans.Remove(configDefinition);
-                }
-                _entries.Add(configDefinition, entry);
-            }
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            var entry = new ConfigEntry<T>(this, definition, value, configDescription);
+            _entries[definition] = entry;
+            Save();
             return entry;
         }
 
-        /// <summary>Drops a setting, bound or orphan, so that the next Save leaves it out. True if there was one.</summary>
-        public bool Remove(ConfigDefinition key)
+        /// <summary>Drops a setting, bound or orphan, so that the next Save leaves it out.</summary>
+        public void Remove(ConfigDefinition key)
         {
-            lock (_lock)
-            {
-                bool bound = _entries.Remove(key);
-                bool orphan = _orphans.Remove(key);
-                return bound || orphan;
-            }
+            _entries.Remove(key);
+            _orphans.Remove(key);
         }
 
-        /// <summary>Reads the file again: bound settings take its values, the other keys become orphans.</summary>
-        public void Reload()
+        // Every "Key = value" line of the file becomes an orphan until it is bound.
+        private void Read()
         {
-            lock (_lock)
+            string section = null;
+            foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
-                _orphans.Clear();
-                string section = null;
-                bool save = SaveOnConfigSet;
-                SaveOnConfigSet = false;
-                try
+                string line = raw.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    foreach (string raw in File.ReadAllLines(ConfigFilePath, Encoding.UTF8))
-                    {
-                        string line = raw.Trim();
-                        if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
-                        {
-                            continue;
-                        }
-                        if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
-                        {
-                            section = line.Substring(1, line.Length - 2).Trim();
-                            continue;
-                        }
-                        int equals = line.IndexOf('=');
-                        if (equals <= 0 || section == null)
-                        {
-                            continue;
-                        }
-                        ConfigDefinition definition;
-                        try
-                        {
-                            definition = new ConfigDefinition(section, line.Substring(0, equals).Trim());
-                        }
-                        catch (ArgumentException)
-                        {
-                            continue;
-                        }
-                        string value = line.Substring(equals + 1).Trim();
-                        ConfigEntryBase entry;
-                        if (_entries.TryGetValue(definition, out entry))
-                        {
-                            entry.SetSerializedValue(value);
-                        }
-                        else
-                        {
-                            _orphans[definition] = value;
-                        }
-                    }
+                    section = line.Substring(1, line.Length - 2);
+                    continue;
                 }
-                finally
+                int equals = line.IndexOf('=');
+                if (equals > 0 && !line.StartsWith("#"))
                 {
-                    SaveOnConfigSet = save;
+                    _orphans[new ConfigDefinition(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
                 }
             }
         }
@@ -207,43 +88,35 @@ namespace BepInEx.Configuration
         /// <summary>Writes every bound setting and every orphan, UTF-8 without BOM.</summary>
         public void Save()
         {
-            lock (_lock)
+            StringBuilder text = new StringBuilder();
+            text.Append("## Settings file was created by plugin ").Append(_ownerMetadata.Name)
+                .Append(" v").Append(_ownerMetadata.Version).Append('\n');
+            text.Append("## Plugin GUID: ").Append(_ownerMetadata.GUID).Append('\n');
+            text.Append('\n');
+
+            IEnumerable<ConfigDefinition> all = _entries.Keys.Concat(_orphans.Keys);
+            foreach (IGrouping<string, ConfigDefinition> section in all.GroupBy(d => d.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
-                StringBuilder text = new StringBuilder();
-                if (_ownerMetadata != null)
+                text.Append('[').Append(section.Key).Append(']').Append('\n').Append('\n');
+                foreach (ConfigDefinition definition in section.OrderBy(d => d.Key, StringComparer.Ordinal))
                 {
-                    text.Append("## Settings file was created by plugin ").Append(_ownerMetadata.Name)
-                        .Append(" v").Append(_ownerMetadata.Version).Append('\n');
-                    text.Append("## Plugin GUID: ").Append(_ownerMetadata.GUID).Append('\n');
+                    ConfigEntryBase entry;
+                    if (_entries.TryGetValue(definition, out entry))
+                    {
+                        if (!string.IsNullOrEmpty(entry.Description?.Description))
+                        {
+                            text.Append("## ").Append(entry.Description.Description).Append('\n');
+                        }
+                        text.Append(definition.Key).Append(" = ").Append(entry.GetSerializedValue()).Append('\n');
+                    }
+                    else
+                    {
+                        text.Append(definition.Key).Append(" = ").Append(_orphans[definition]).Append('\n');
+                    }
                     text.Append('\n');
                 }
-
-                IEnumerable<ConfigDefinition> all = _entries.Keys.Concat(_orphans.Keys);
-                foreach (IGrouping<string, ConfigDefinition> section in all.GroupBy(d => d.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
-                {
-                    text.Append('[').Append(section.Key).Append(']').Append('\n').Append('\n');
-                    foreach (ConfigDefinition definition in section.OrderBy(d => d.Key, StringComparer.Ordinal))
-                    {
-                        ConfigEntryBase entry;
-                        if (_entries.TryGetValue(definition, out entry))
-                        {
-                            entry.WriteTo(text);
-                        }
-                        else
-                        {
-                            text.Append(definition.Key).Append(" = ").Append(_orphans[definition]).Append('\n');
-                        }
-                        text.Append('\n');
-                    }
-                }
-
-                string directory = Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-                File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
             }
+            File.WriteAllText(ConfigFilePath, text.ToString());
         }
     }
 }

@@ -5,60 +5,35 @@ using System;
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel
-    {
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-    }
-
     /// <summary>A named log source. Each message is one line "[Level  :    Source] message" on Console.Out.</summary>
     public class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
 
-        public string SourceName { get; }
-
-        public void Log(LogLevel level, object data)
+        private void Log(string level, object data)
         {
             // Console.Out is looked up at each call, so a redirected console sees the line.
-            Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        }
-
-        public void LogFatal(object data)
-        {
-            Log(LogLevel.Fatal, data);
+            Console.Out.WriteLine($"[{level,-7}:{_sourceName,10}] {data}");
         }
 
         public void LogError(object data)
         {
-            Log(LogLevel.Error, data);
+            Log("Error", data);
         }
 
         public void LogWarning(object data)
         {
-            Log(LogLevel.Warning, data);
-        }
-
-        public void LogMessage(object data)
-        {
-            Log(LogLevel.Message, data);
+            Log("Warning", data);
         }
 
         public void LogInfo(object data)
         {
-            Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
+            Log("Info", data);
         }
     }
 }

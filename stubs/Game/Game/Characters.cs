@@ -25,7 +25,7 @@ public class Character : MonoBehaviour
 
     public bool IsLocal
     {
-        get { return photonView != null && photonView.IsMine; }
+        get { return photonView.IsMine; }
     }
 }
 
@@ -37,7 +37,6 @@ public class CharacterData
 public class CharacterRefs
 {
     public CharacterItems items = new CharacterItems();
-    public CharacterAfflictions afflictions;
 }
 
 public class CharacterItems
@@ -51,8 +50,8 @@ public class Player : MonoBehaviour
 {
     public const byte TempSlotID = 250;
 
-    public ItemSlot[] itemSlots = { new ItemSlot(0), new ItemSlot(1), new ItemSlot(2) };
-    public ItemSlot tempFullSlot = new ItemSlot(TempSlotID);
+    public ItemSlot[] itemSlots = { new ItemSlot(), new ItemSlot(), new ItemSlot() };
+    public ItemSlot tempFullSlot = new ItemSlot();
 
     public ItemSlot GetItemSlot(byte slotID)
     {
@@ -63,13 +62,7 @@ public class Player : MonoBehaviour
 
 public class ItemSlot
 {
-    public byte itemSlotID;
     public Item prefab;
-
-    public ItemSlot(byte id)
-    {
-        itemSlotID = id;
-    }
 
     public bool IsEmpty()
     {
@@ -78,7 +71,7 @@ public class ItemSlot
 
     public string GetPrefabName()
     {
-        return prefab == null ? string.Empty : prefab.name;
+        return prefab.name;
     }
 }
 

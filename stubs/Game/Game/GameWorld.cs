@@ -6,7 +6,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 public static class GameWorld
 {
@@ -34,14 +33,8 @@ public static class GameWorld
 
     public static PlayerConnectionLog Feed { get; private set; }
 
-    public static Photon.Realtime.Player LocalPlayer
+    public static void Boot()
     {
-        get { return PhotonNetwork.LocalPlayer; }
-    }
-
-    public static void Boot(string localName = "Host", string localUserId = "user-host")
-    {
-        SceneManager.LoadScene("Level_1");
         ItemDatabase.Instance = new ItemDatabase();
         foreach (var entry in Content)
         {
@@ -50,7 +43,7 @@ public static class GameWorld
             var item = prefab.AddComponent<Item>();
             item.itemID = entry.Id;
             item.itemTags = entry.Tags;
-            item.UIData = new ItemUIData { itemName = entry.Name, icon = new Texture2D(2, 2) };
+            item.UIData = new ItemUIData { icon = new Texture2D(2, 2) };
             ItemDatabase.Instance.itemLookup[entry.Id] = item;
             LocalizedText.Texts["NAME_" + entry.Name] = entry.Chinese;
         }
@@ -58,8 +51,8 @@ public static class GameWorld
         Prefab("Guidebook").gameObject.AddComponent<Action_SpawnGuidebookPage>();
         Prefab("GuidebookPage").gameObject.AddComponent<Guidebook>();
         Prefab("Bugfix").gameObject.AddComponent<Bugfix>().bugItem = Prefab("Bugfix");
-        AddStatus(Prefab("Mushroom"), CharacterAfflictions.STATUSTYPE.Poison, 0.3f);
-        AddStatus(Prefab("Mushroom"), CharacterAfflictions.STATUSTYPE.Hunger, -0.2f);
+        AddStatus(Prefab("Mushroom"), CharacterAfflictions.STATUSTYPE.Poison);
+        AddStatus(Prefab("Mushroom"), CharacterAfflictions.STATUSTYPE.Hunger);
 
         var swapper = new GameObject("FontFallbackSwapper").AddComponent<FontFallbackSwapper>();
         swapper.simplifiedChineseFont = TMP_FontAsset.CreateFontAsset(Font.CreateDynamicFontFromOSFont(new[] { "Noto Sans SC" }, 48));
@@ -71,7 +64,7 @@ public static class GameWorld
         Feed.text = text.GetComponent<TextMeshProUGUI>();
         Feed.text.font = TMP_FontAsset.CreateFontAsset(Font.CreateDynamicFontFromOSFont(new[] { "Liberation Sans" }, 36));
 
-        var local = new Photon.Realtime.Player(1, localName, localUserId);
+        var local = new Photon.Realtime.Player(1, "Host", "user-host");
         PhotonNetwork.CurrentRoom = new Room("Room-1");
         PhotonNetwork.CurrentRoom.AddPlayer(local);
         PhotonNetwork.LocalPlayer = local;
@@ -93,17 +86,7 @@ public static class GameWorld
         return Spawn(player);
     }
 
-    public static Character CharacterOf(Photon.Realtime.Player owner)
-    {
-        foreach (var character in Resources.FindObjectsOfTypeAll<Character>())
-        {
-            var view = character.photonView;
-            if (view != null && view.Owner == owner) return character;
-        }
-        return null;
-    }
-
-    public static Character Spawn(Photon.Realtime.Player owner)
+    private static Character Spawn(Photon.Realtime.Player owner)
     {
         var body = new GameObject("Character [" + owner.NickName + "]");
         var view = body.AddComponent<PhotonView>();
@@ -111,7 +94,6 @@ public static class GameWorld
         view.ViewID = owner.ActorNumber * 1000 + 1;
         var character = body.AddComponent<Character>();
         character.player = body.AddComponent<Player>();
-        character.refs.afflictions = body.AddComponent<CharacterAfflictions>();
         if (owner.IsLocal) Character.localCharacter = character;
         return character;
     }
@@ -120,22 +102,17 @@ public static class GameWorld
     public static Item SpawnItem(string prefabName, Photon.Realtime.Player owner)
     {
         var prefab = Prefab(prefabName);
-        if (prefab == null) return null;
         var body = new GameObject(prefab.name + "(Clone)");
         var view = body.AddComponent<PhotonView>();
         view.Owner = owner;
         view.ViewID = ++_nextView;
         var item = body.AddComponent<Item>();
         item.itemID = prefab.itemID;
-        item.itemTags = prefab.itemTags;
-        item.UIData = prefab.UIData;
         return item;
     }
 
-    private static void AddStatus(Item item, CharacterAfflictions.STATUSTYPE status, float amount)
+    private static void AddStatus(Item item, CharacterAfflictions.STATUSTYPE status)
     {
-        var action = item.gameObject.AddComponent<Action_ModifyStatus>();
-        action.statusType = status;
-        action.changeAmount = amount;
+        item.gameObject.AddComponent<Action_ModifyStatus>().statusType = status;
     }
 }

@@ -20,7 +20,7 @@ public class Item : MonoBehaviour
     }
 
     public ushort itemID;
-    public ItemUIData UIData = new ItemUIData();
+    public ItemUIData UIData;
     public ItemTags itemTags;
 
     // The display name in the game's language: the localized NAME_ text of the prefab name.
@@ -33,7 +33,6 @@ public class Item : MonoBehaviour
 
 public class ItemUIData
 {
-    public string itemName;
     public Texture2D icon;
 }
 
@@ -47,10 +46,9 @@ public class ItemDatabase : UnityEngine.Object
     public static bool TryGetItem(string prefabName, out Item item)
     {
         item = null;
-        if (Instance == null || string.IsNullOrEmpty(prefabName)) return false;
         foreach (Item candidate in Instance.itemLookup.Values)
         {
-            if (candidate != null && string.Equals(candidate.name, prefabName, StringComparison.Ordinal))
+            if (candidate.name == prefabName)
             {
                 item = candidate;
                 return true;
@@ -63,12 +61,12 @@ public class ItemDatabase : UnityEngine.Object
 // The game's texts in its current language, which the stand-in game runs in Simplified Chinese.
 public static class LocalizedText
 {
-    internal static readonly Dictionary<string, string> Texts = new Dictionary<string, string>(StringComparer.Ordinal);
+    internal static readonly Dictionary<string, string> Texts = new Dictionary<string, string>();
 
     public static string GetText(string id, bool printDebug)
     {
         string text;
-        return id != null && Texts.TryGetValue(id, out text) ? text : "LOC: " + id;
+        return Texts.TryGetValue(id, out text) ? text : "LOC: " + id;
     }
 }
 
@@ -86,7 +84,6 @@ public class Action_SpawnGuidebookPage : MonoBehaviour
 public class Action_ModifyStatus : MonoBehaviour
 {
     public CharacterAfflictions.STATUSTYPE statusType;
-    public float changeAmount;
 }
 
 public class Guidebook : MonoBehaviour
@@ -98,7 +95,7 @@ public class Bugfix : MonoBehaviour
     public Item bugItem;
 }
 
-public class CharacterAfflictions : MonoBehaviour
+public class CharacterAfflictions
 {
     public enum STATUSTYPE
     {

@@ -9,16 +9,12 @@ namespace ExitGames.Client.Photon
     /// <summary>Photon's hashtable: its indexer answers null for a missing key.</summary>
     public class Hashtable : Dictionary<object, object>
     {
-        public Hashtable()
-        {
-        }
-
         public new object this[object key]
         {
             get
             {
                 object value;
-                return key != null && TryGetValue(key, out value) ? value : null;
+                return TryGetValue(key, out value) ? value : null;
             }
             set
             {
@@ -48,23 +44,18 @@ namespace Photon.Realtime
 
         public string UserId { get; }
 
-        public Hashtable CustomProperties { get; set; } = new Hashtable();
+        public Hashtable CustomProperties { get; } = new Hashtable();
 
         /// <summary>True when this player is PhotonNetwork.LocalPlayer.</summary>
         public bool IsLocal
         {
-            get { return ReferenceEquals(PhotonNetwork.LocalPlayer, this); }
+            get { return PhotonNetwork.LocalPlayer == this; }
         }
 
         /// <summary>True when this player is PhotonNetwork.MasterClient.</summary>
         public bool IsMasterClient
         {
-            get { return ReferenceEquals(PhotonNetwork.MasterClient, this); }
-        }
-
-        public override string ToString()
-        {
-            return "#" + ActorNumber + " '" + NickName + "'";
+            get { return PhotonNetwork.MasterClient == this; }
         }
     }
 
@@ -78,14 +69,9 @@ namespace Photon.Realtime
 
         public string Name { get; }
 
-        public Hashtable CustomProperties { get; set; } = new Hashtable();
+        public Hashtable CustomProperties { get; } = new Hashtable();
 
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-
-        public int PlayerCount
-        {
-            get { return Players.Count; }
-        }
 
         public Player GetPlayer(int actorNumber)
         {

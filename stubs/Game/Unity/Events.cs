@@ -1,8 +1,6 @@
 // Stand-in for Unity (UnityEngine.Events, UnityEngine.EventSystems) written for this project; it is not the engine.
 // UnityEvent keeps runtime listeners and calls them in order on Invoke. Nothing dispatches pointer events:
 // a test calls a handler as the EventSystem would.
-using System.Collections.Generic;
-
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
@@ -11,63 +9,31 @@ namespace UnityEngine.Events
 
     public class UnityEvent
     {
-        private readonly List<UnityAction> m_Calls = new List<UnityAction>();
+        private UnityAction m_Calls;
 
         public void AddListener(UnityAction call)
         {
-            if (call != null)
-            {
-                m_Calls.Add(call);
-            }
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            m_Calls.RemoveAll(c => c == call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_Calls.Clear();
+            m_Calls += call;
         }
 
         public void Invoke()
         {
-            foreach (UnityAction call in m_Calls.ToArray())
-            {
-                call();
-            }
+            m_Calls?.Invoke();
         }
     }
 
     public class UnityEvent<T0>
     {
-        private readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
+        private UnityAction<T0> m_Calls;
 
         public void AddListener(UnityAction<T0> call)
         {
-            if (call != null)
-            {
-                m_Calls.Add(call);
-            }
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            m_Calls.RemoveAll(c => c == call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_Calls.Clear();
+            m_Calls += call;
         }
 
         public void Invoke(T0 arg0)
         {
-            foreach (UnityAction<T0> call in m_Calls.ToArray())
-            {
-                call(arg0);
-            }
+            m_Calls?.Invoke(arg0);
         }
     }
 }
@@ -78,23 +44,15 @@ namespace UnityEngine.EventSystems
     {
     }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem)
-        {
-        }
-    }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public enum InputButton
         {
-            Left = 0,
-            Right = 1,
-            Middle = 2,
+            Left,
+            Right,
         }
 
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
+        public PointerEventData(EventSystem eventSystem)
         {
         }
 
@@ -104,31 +62,22 @@ namespace UnityEngine.EventSystems
         public GameObject rawPointerPress { get; set; }
     }
 
-    public interface IEventSystemHandler
-    {
-    }
-
-    public interface IPointerDownHandler : IEventSystemHandler
+    public interface IPointerDownHandler
     {
         void OnPointerDown(PointerEventData eventData);
     }
 
-    public interface IPointerUpHandler : IEventSystemHandler
+    public interface IPointerUpHandler
     {
         void OnPointerUp(PointerEventData eventData);
     }
 
-    public interface IPointerEnterHandler : IEventSystemHandler
+    public interface IPointerEnterHandler
     {
         void OnPointerEnter(PointerEventData eventData);
     }
 
-    public interface IPointerExitHandler : IEventSystemHandler
-    {
-        void OnPointerExit(PointerEventData eventData);
-    }
-
-    public interface IPointerClickHandler : IEventSystemHandler
+    public interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
     }

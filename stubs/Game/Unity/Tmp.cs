@@ -10,109 +10,45 @@ namespace TMPro
 {
     public class TMP_FontAsset : Object
     {
-        public List<TMP_FontAsset> fallbackFontAssetTable;
+        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
 
-        public Font sourceFontFile { get; set; }
-
-        // A new asset named after the font, with an empty fallback table; null for no font.
         public static TMP_FontAsset CreateFontAsset(Font font)
         {
-            if (font == null)
-            {
-                return null;
-            }
-            return new TMP_FontAsset
-            {
-                name = font.name,
-                sourceFontFile = font,
-                fallbackFontAssetTable = new List<TMP_FontAsset>(),
-            };
+            return font == null ? null : new TMP_FontAsset { name = font.name };
         }
 
-        // Plain: an asset with a source font has every character; one without has none of them.
-        public bool TryAddCharacters(string characters, out string missingCharacters, bool includeFontFeatures = false)
+        // Plain: an asset has every character.
+        public bool TryAddCharacters(string characters, out string missingCharacters, bool includeFontFeatures)
         {
-            if (sourceFontFile != null)
-            {
-                missingCharacters = "";
-                return true;
-            }
-            missingCharacters = characters ?? "";
-            return false;
+            missingCharacters = "";
+            return true;
         }
     }
 
     public enum TextAlignmentOptions
     {
-        TopLeft,
-        Top,
-        TopRight,
-        TopJustified,
-        TopFlush,
-        TopGeoAligned,
-        Left,
         Center,
-        Right,
-        Justified,
-        Flush,
-        CenterGeoAligned,
-        BottomLeft,
-        Bottom,
-        BottomRight,
-        BottomJustified,
-        BottomFlush,
-        BottomGeoAligned,
-        BaselineLeft,
-        Baseline,
-        BaselineRight,
-        BaselineJustified,
-        BaselineFlush,
-        BaselineGeoAligned,
         MidlineLeft,
-        Midline,
-        MidlineRight,
-        MidlineJustified,
-        MidlineFlush,
-        MidlineGeoAligned,
-        CaplineLeft,
-        Capline,
-        CaplineRight,
-        CaplineJustified,
-        CaplineFlush,
-        CaplineGeoAligned,
     }
 
     public enum TextWrappingModes
     {
-        NoWrap,
         Normal,
-        PreserveWhitespace,
-        PreserveWhitespaceNoWrap,
     }
 
-    [System.Flags]
-    public enum FontStyles
+    public class TMP_Text : Graphic
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-    }
-
-    public class TMP_Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
+        public string text { get; set; }
 
         public bool richText { get; set; } = true;
 
         public TMP_FontAsset font { get; set; }
 
-        public float fontSize { get; set; } = 36f;
+        public float fontSize { get; set; }
 
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextAlignmentOptions alignment { get; set; }
 
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-
-        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
+        public TextWrappingModes textWrappingMode { get; set; }
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -124,36 +60,22 @@ namespace TMPro
         public enum LineType
         {
             SingleLine,
-            MultiLineSubmit,
-            MultiLineNewline,
-        }
-
-        public class OnChangeEvent : UnityEvent<string>
-        {
         }
 
         private string m_Text = "";
-        private TMP_FontAsset m_FontAsset;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public UnityEvent<string> onValueChanged { get; } = new UnityEvent<string>();
 
-        // A new value is shown by the text component (when there is one) and fires onValueChanged.
         public string text
         {
             get { return m_Text; }
             set
             {
-                value ??= "";
-                if (m_Text == value)
+                if (m_Text != value)
                 {
-                    return;
+                    m_Text = value;
+                    onValueChanged.Invoke(value);
                 }
-                m_Text = value;
-                if (textComponent != null)
-                {
-                    textComponent.text = value;
-                }
-                onValueChanged?.Invoke(value);
             }
         }
 
@@ -163,27 +85,11 @@ namespace TMPro
 
         public Graphic placeholder { get; set; }
 
-        // Also given to the text component and to a text placeholder, as the input field does.
-        public TMP_FontAsset fontAsset
-        {
-            get { return m_FontAsset; }
-            set
-            {
-                m_FontAsset = value;
-                if (textComponent != null)
-                {
-                    textComponent.font = value;
-                }
-                if (placeholder is TMP_Text placeholderText)
-                {
-                    placeholderText.font = value;
-                }
-            }
-        }
+        public TMP_FontAsset fontAsset { get; set; }
 
-        public LineType lineType { get; set; } = LineType.SingleLine;
+        public LineType lineType { get; set; }
 
-        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
+        public Color caretColor { get; set; }
 
         public bool customCaretColor { get; set; }
     }
