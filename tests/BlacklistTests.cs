@@ -73,12 +73,17 @@ namespace Tests
             {
                 Assert.Equal(ItemDatabase.Instance.itemLookup.Count, overlay.GetComponentsInChildren<BlacklistTileInteraction>().Length);
                 Assert.NotNull(Tile(overlay, "半个椰子"));
+                // A click on the panel reaches the overlay too, and must not close it.
+                var background = overlay.GetComponent<BlacklistOverlay>();
+                background.OnPointerClick(new PointerEventData(null) { rawPointerPress = overlay.Find("Panel").gameObject });
+                Assert.False(overlay == null);
+                background.OnPointerClick(new PointerEventData(null) { rawPointerPress = overlay.gameObject });
+                Assert.True(overlay == null);
             }
             finally
             {
-                Close(overlay);
+                if (overlay != null) Close(overlay);
             }
-            Assert.True(overlay == null);
         }
 
         [Fact]
