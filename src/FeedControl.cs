@@ -36,8 +36,8 @@ namespace PeakSentinel.Chinese
         /// Looked up in the game assembly that holds FontFallbackSwapper. If the type is missing,
         /// every member below is null and the patches do nothing.
         /// </summary>
-        private static readonly Type LogType = typeof(FontFallbackSwapper).Assembly.GetType("PlayerConnectionLog");
-        private static readonly FieldInfo TextField = LogType?.GetField("text", BindingFlags.Instance | BindingFlags.Public);
+        internal static readonly Type LogType = typeof(FontFallbackSwapper).Assembly.GetType("PlayerConnectionLog");
+        internal static readonly FieldInfo TextField = LogType?.GetField("text", BindingFlags.Instance | BindingFlags.Public);
         private static readonly FieldInfo LogField = LogType?.GetField("currentLog", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly MethodInfo RebuildMethod = LogType?.GetMethod("RebuildString", BindingFlags.Instance | BindingFlags.NonPublic);
 

@@ -26,14 +26,13 @@ namespace PeakSentinel.Chinese
             if (mod == null || harmony == null) return;
             _log = log;
             if (!Language.English) Translate(harmony, mod, log);
-            Patch(harmony, typeof(FontFallbackSwapper).Assembly.GetType("PlayerConnectionLog"), "AddMessage", "游戏内通知",
-                Hook(typeof(FeedControl), "Prefix"), Hook(typeof(FeedControl), "Postfix"));
-            Patch(harmony, typeof(FontFallbackSwapper).Assembly.GetType("PlayerConnectionLog"), "AddMessage", "通知中的彩色名字", Hook(typeof(Localizer), nameof(FeedNamePrefix)), null);
-            Patch(harmony, typeof(FontFallbackSwapper).Assembly.GetType("PlayerConnectionLog"), "RebuildString", "游戏内通知", null, Hook(typeof(FeedControl), "RebuildPostfix"));
+            Patch(harmony, FeedControl.LogType, "AddMessage", "游戏内通知", Hook(typeof(FeedControl), "Prefix"), Hook(typeof(FeedControl), "Postfix"));
+            Patch(harmony, FeedControl.LogType, "AddMessage", "通知中的彩色名字", Hook(typeof(Localizer), nameof(FeedNamePrefix)), null);
+            Patch(harmony, FeedControl.LogType, "RebuildString", "游戏内通知", null, Hook(typeof(FeedControl), "RebuildPostfix"));
             foreach (var entry in new[] { ChinesePlugin.Notifications, ChinesePlugin.ShowCheat, ChinesePlugin.ShowSuspicious, ChinesePlugin.ShowFix, ChinesePlugin.ShowNotice })
-                if (entry != null) entry.SettingChanged += OnFeedSettingChanged;
-            foreach (var entry in new[] { ChinesePlugin.MaxNotifications, ChinesePlugin.FontSize })
-                if (entry != null) entry.SettingChanged += OnFeedSettingChanged;
+                entry.SettingChanged += OnFeedSettingChanged;
+            ChinesePlugin.MaxNotifications.SettingChanged += OnFeedSettingChanged;
+            ChinesePlugin.FontSize.SettingChanged += OnFeedSettingChanged;
             Patch(harmony, mod.GetType("PeakSentinel.Ui.Pages.LogPage"), "LineOf", "日志页彩色名字", null, Hook(typeof(RichTextPatches), "LineOfPostfix"));
             Patch(harmony, mod.GetType("PeakSentinel.Ui.PlayerListView"), "Refresh", "玩家列表彩色名字",
                 Hook(typeof(RichTextUi), "PlayerListPrefix"), Hook(typeof(RichTextUi), "PlayerListPostfix"));
@@ -77,7 +76,7 @@ namespace PeakSentinel.Chinese
             Patch(harmony, mod.GetType("PeakSentinel.Reporting.Report"), "Add", "发现文本", Hook(typeof(Localizer), nameof(FindingPrefix)), null);
             Patch(harmony, mod.GetType("PeakSentinel.Reporting.Report"), "Export", "导出报告", null, Hook(typeof(RichTextPatches), "ReportPostfix"));
             Patch(harmony, mod.GetType("PeakSentinel.Ui.SentinelUi")?.GetProperty("Font")?.GetGetMethod(), "窗口字体", null, Hook(typeof(Localizer), nameof(FontPostfix)));
-            Patch(harmony, typeof(FontFallbackSwapper).Assembly.GetType("PlayerConnectionLog"), "AddMessage", "通知字体", Hook(typeof(Localizer), nameof(FeedFontPrefix)), null);
+            Patch(harmony, FeedControl.LogType, "AddMessage", "通知字体", Hook(typeof(Localizer), nameof(FeedFontPrefix)), null);
         }
 
         /// <summary>
@@ -125,7 +124,7 @@ namespace PeakSentinel.Chinese
 
         private static void FeedFontPrefix(object __instance)
         {
-            FontFallback.Ensure((__instance?.GetType().GetField("text")?.GetValue(__instance) as TMP_Text)?.font);
+            FontFallback.Ensure((FeedControl.TextField.GetValue(__instance) as TMP_Text)?.font);
         }
 
         private static void FeedNamePrefix(ref string s)

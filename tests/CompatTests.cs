@@ -7,23 +7,18 @@ namespace Tests
 {
     public class CompatTests
     {
-        private static int Findings
-        {
-            get { return Host.Sentinel.Report.Findings.Count; }
-        }
-
         [Fact]
         public void ZombieBiteIsAcceptedOnlyFromAZombie()
         {
             Host.Load();
             Character victim = Host.Join("BiteVictim"), zombie = Host.Join("Zombie"), human = Host.Join("Biter");
             zombie.isZombie = true;
-            int before = Findings;
+            int before = Host.Findings;
             Assert.True(Host.Rpc(Host.OwnerOf(zombie), "RPCA_Zombify", victim.photonView.ViewID));
-            Assert.Equal(before, Findings);
+            Assert.Equal(before, Host.Findings);
             Assert.Contains("[僵尸咬人兼容] 放行僵尸玩家的咬人：Zombie", Host.Log);
             Assert.False(Host.Rpc(Host.OwnerOf(human), "RPCA_Zombify", victim.photonView.ViewID));
-            Assert.Equal(before + 1, Findings);
+            Assert.Equal(before + 1, Host.Findings);
         }
 
         [Fact]
@@ -60,11 +55,11 @@ namespace Tests
             PhotonNetwork.MasterClient = master;
             try
             {
-                int before = Findings;
+                int before = Host.Findings;
                 Assert.True(Host.Rpc(master, "SyncInventoryRPC", view));
-                Assert.Equal(before, Findings);
+                Assert.Equal(before, Host.Findings);
                 Assert.False(Host.Rpc(other, "SyncInventoryRPC", view));
-                Assert.Equal(before + 1, Findings);
+                Assert.Equal(before + 1, Host.Findings);
             }
             finally
             {
@@ -145,12 +140,12 @@ namespace Tests
         {
             Host.Load();
             Character eater = Host.Join("SporeEater");
-            int before = Findings;
+            int before = Host.Findings;
             Assert.True(Host.Rpc(Host.OwnerOf(eater), "RPC_SpawnResourceAtPosition", eater.photonView.ViewID, "VFX_SporeExploExploEdibleSpawn"));
             Assert.True(Host.Rpc(Host.OwnerOf(eater), "RPC_SpawnResourceAtPosition", eater.photonView.ViewID, "VFX_SporeExploExploEdibleSpawn_NoKnockback"));
-            Assert.Equal(before, Findings);
+            Assert.Equal(before, Host.Findings);
             Assert.False(Host.Rpc(Host.OwnerOf(eater), "RPC_SpawnResourceAtPosition", eater.photonView.ViewID, "VFX_SporeExploExploEdibleSpawn_Big"));
-            Assert.Equal(before + 1, Findings);
+            Assert.Equal(before + 1, Host.Findings);
         }
 
         [Fact]

@@ -11,11 +11,6 @@ namespace Tests
 {
     public class HarmTests
     {
-        private static int Findings
-        {
-            get { return Host.Sentinel.Report.Findings.Count; }
-        }
-
         private static Finding Last
         {
             get { return Host.Sentinel.Report.Findings.Last(); }
@@ -29,15 +24,15 @@ namespace Tests
             int victim = Host.Join("KillVictim").photonView.ViewID;
             try
             {
-                int before = Findings;
+                int before = Host.Findings;
                 Assert.False(Host.Rpc(killer, "RPCA_Die", victim));
-                Assert.Equal((before + 1, Kind.Blocked), (Findings, Last.Kind));
+                Assert.Equal((before + 1, Kind.Blocked), (Host.Findings, Last.Kind));
                 ChinesePlugin.BlockCriticalHarm.Value = false;
                 Assert.True(Host.Rpc(killer, "RPCA_Die", victim));
-                Assert.Equal((before + 2, Kind.Cheat), (Findings, Last.Kind));
+                Assert.Equal((before + 2, Kind.Cheat), (Host.Findings, Last.Kind));
                 ChinesePlugin.CriticalHarm.Value = false;
                 Assert.True(Host.Rpc(killer, "RPCA_Die", victim));
-                Assert.Equal(before + 2, Findings);
+                Assert.Equal(before + 2, Host.Findings);
             }
             finally
             {
@@ -55,20 +50,20 @@ namespace Tests
             var push = new Vector3(10f, 0f, 0f);
             try
             {
-                int before = Findings;
+                int before = Host.Findings;
                 Assert.True(Host.Rpc(pusher, "RPCA_Fall", target));
                 Assert.True(Host.Rpc(pusher, "RPCA_AddForceAtPosition", target, push));
-                Assert.Equal(before, Findings);
+                Assert.Equal(before, Host.Findings);
                 ChinesePlugin.BroadHarm.Value = true;
                 Assert.True(Host.Rpc(pusher, "RPCA_Fall", target));
-                Assert.Equal((before + 1, Kind.Cheat), (Findings, Last.Kind));
+                Assert.Equal((before + 1, Kind.Cheat), (Host.Findings, Last.Kind));
                 Assert.True(Host.Rpc(pusher, "RPCA_AddForceAtPosition", target, push));
-                Assert.Equal((before + 2, Kind.Cheat), (Findings, Last.Kind));
+                Assert.Equal((before + 2, Kind.Cheat), (Host.Findings, Last.Kind));
 
                 // A fling that is not blocked goes on to the push rule, which leaves it alone.
                 ChinesePlugin.BlockCriticalHarm.Value = false;
                 Assert.True(Host.Rpc(pusher, "RPCA_AddForceAtPosition", target, new Vector3(2000f, 0f, 0f)));
-                Assert.Equal(before + 3, Findings);
+                Assert.Equal(before + 3, Host.Findings);
                 Assert.Matches("击飞|flung", Last.Action);
             }
             finally

@@ -50,6 +50,11 @@ namespace Tests
             get { return (ChinesePlugin)Chainloader.PluginInfos[Guid].Instance; }
         }
 
+        internal static int Findings
+        {
+            get { return Host.Sentinel.Report.Findings.Count; }
+        }
+
         internal static string Log
         {
             get { lock (Output) return Output.ToString(); }
