@@ -549,7 +549,7 @@ namespace PeakSentinel.Chinese
     {
         internal static void LineOfPostfix(ref string __result)
         {
-            __result = RichTextNames.RestoreNameColors(__result);
+            __result = RichTextNames.RestoreNameColors(Language.English ? __result : ReportText.Translate(__result));
         }
 
         /// <summary>

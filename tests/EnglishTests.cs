@@ -41,6 +41,10 @@ namespace Tests
             Host.Sentinel.Status.Tick();
             Assert.Contains("[Sentinel] Eve took the host from Bob, taken back", Host.Feed);
             Assert.Contains("[Sentinel] Eve ate 'Mushroom' but Hunger never changed", Host.Feed);
+            var ui = new SentinelUi();
+            var page = new GameObject("Page", typeof(RectTransform)).transform;
+            new LogPage(new PageContext(ui, new SettingsBinder(ui), Host.Sentinel.Report), page).Refresh();
+            Assert.Matches(@"^\[[^\]]+\] Recovered Cheats Eve took the host", page.GetComponentsInChildren<TMP_Text>(true).Last(label => label.text.Contains("Eve took")).text);
             string report = File.ReadAllText(Host.Sentinel.Report.Export());
             Assert.StartsWith("Sentinel report", report);
             Assert.Contains("Recovered Cheats <noparse>Eve</noparse> took the host from Bob, taken back", report);

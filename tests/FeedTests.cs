@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using PeakSentinel.Chinese;
 using PeakSentinel.Reporting;
 using TMPro;
@@ -122,7 +123,7 @@ namespace Tests
             row.GetComponentInParent<Button>().onClick.Invoke();
             Assert.Equal(new[] { red, red }, players.GetComponentsInChildren<TMP_Text>(true).Where(label => label.text.Contains("Rosso")).Select(label => label.text));
             string log = Host.Sentinel.Window.Page(3).GetComponentsInChildren<TMP_Text>(true).Last(label => label.text.Contains("Rosso")).text;
-            Assert.Contains(" " + red + " 检测到彩色名字", log);
+            Assert.Matches(@"^\[[^\]]+\] 提示 其他 " + Regex.Escape(red) + " 检测到彩色名字", log);
             Assert.DoesNotContain("noparse", log);
         }
 
