@@ -86,11 +86,12 @@ namespace Tests
                 string[] texts = Enumerable.Range(0, list.childCount)
                     .Select(i => string.Join("|", list.GetChild(i).GetComponentsInChildren<TMP_Text>(true).Select(text => text.text))).ToArray();
                 bool[] active = Enumerable.Range(0, list.childCount).Select(i => list.GetChild(i).gameObject.activeSelf).ToArray();
-                Assert.Equal(new[] { true, true, false, false, true }, active);
+                Assert.Equal(new[] { true, true, false, false }, active);
                 Assert.Matches("主要防护|Primary", texts[0]);
                 Assert.Matches("拦截|Block", texts[0]);
                 Assert.Matches("可选防护|Optional", texts[1]);
                 Assert.Matches("(?i)击杀|kill", texts[2]);
+                Assert.Matches("拦截对其他玩家的伤害|Block harm", texts[2]);
                 Assert.Matches("(?i)攻击者会被记录|recorded", texts[3]);
             }
             finally

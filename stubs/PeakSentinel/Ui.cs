@@ -333,9 +333,8 @@ namespace PeakSentinel.Ui.Pages
         {
             context.Ui.Label(page, "Cheat detection", 24f);
             var list = context.Ui.ScrollList(page).content;
-            context.Binder.Bind(list, "Detect kills, pushes and curses on other players", settings.HarmToOthers);
+            context.Binder.BindPair(list, "Detect kills, pushes and curses on other players", settings.HarmToOthers, "Block harm to other players", settings.BlockHarmToOthers, 420f);
             context.Ui.Label(list, "Attackers are recorded in the log even when nothing is blocked.", 14f);
-            context.Binder.Bind(list, "Block harm to other players", settings.BlockHarmToOthers);
         }
     }
 
