@@ -28,7 +28,7 @@ namespace PeakSentinel.Chinese
         };
 
         /// <summary>
-        /// Fonts that already have their fallbacks attached. A failed attempt is not added here, so
+        /// Fonts that already have the swapper font attached. A font without it is not added here, so
         /// the next call tries again.
         /// </summary>
         private static readonly HashSet<TMP_FontAsset> Prepared = new HashSet<TMP_FontAsset>();
@@ -54,7 +54,10 @@ namespace PeakSentinel.Chinese
 
                 Add(font, swapper);
                 Add(font, system);
-                Prepared.Add(font);
+                // Marked as prepared only with the swapper font attached: the game may create the
+                // swapper after this font is first seen.
+                if (swapper != null)
+                    Prepared.Add(font);
             }
             catch (Exception)
             {

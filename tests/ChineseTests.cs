@@ -30,6 +30,15 @@ namespace Tests
             Assert.Contains("导出报告", Labels(Host.Sentinel.Window.Page(3)));
             var font = canvas.GetComponentInChildren<TMP_Text>(true).font;
             Assert.Contains(FontFallbackSwapper.instance.simplifiedChineseFont, font.fallbackFontAssetTable);
+
+            // A font first seen before the game has its swapper gets the swapper's font once it has.
+            var swapper = FontFallbackSwapper.instance;
+            var early = TMP_FontAsset.CreateFontAsset(Font.CreateDynamicFontFromOSFont(new[] { "Early" }, 18));
+            FontFallbackSwapper.instance = null;
+            try { FontFallback.Ensure(early); }
+            finally { FontFallbackSwapper.instance = swapper; }
+            FontFallback.Ensure(early);
+            Assert.Contains(swapper.simplifiedChineseFont, early.fallbackFontAssetTable);
         }
 
         [Fact]
