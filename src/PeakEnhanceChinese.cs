@@ -265,9 +265,9 @@ namespace PeakSentinel.Chinese
                 // In a PUN RPC hashtable, key 0 is the target view ID, key 4 the argument array,
                 // key 3 the method name and key 5 the shortcut index into the RPC list. A non-int
                 // view ID means the RPC is not inspected.
-                object rawCode = rpc[(byte)0];
-                if (!(rawCode is int)) return true;
-                int code = (int)rawCode;
+                object rawViewId = rpc[(byte)0];
+                if (!(rawViewId is int)) return true;
+                int viewId = (int)rawViewId;
 
                 ClearIfContextChanged();
                 string method = MethodOf(rpc);
@@ -288,7 +288,7 @@ namespace PeakSentinel.Chinese
 
                 if (method == "RPCRemoveItemFromSlot")
                 {
-                    RememberSource(sender, code, arguments);
+                    RememberSource(sender, viewId, arguments);
                     return true;
                 }
 
