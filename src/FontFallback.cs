@@ -43,8 +43,8 @@ namespace PeakSentinel.Chinese
 
             try
             {
-                var side = FontFallbackSwapper.instance;
-                var swapper = side != null ? side.simplifiedChineseFont : null;
+                var swapperInstance = FontFallbackSwapper.instance;
+                var swapper = swapperInstance != null ? swapperInstance.simplifiedChineseFont : null;
                 var system = SystemChinese();
 
                 // The font is not marked as prepared here. The system font is only tried once, so
