@@ -737,7 +737,7 @@ namespace PeakSentinel.Chinese
                     return true;
                 }
                 Photon.Realtime.Player sender = Get(__0, "Sender") as Photon.Realtime.Player;
-                if (sender == null || sender == null || sender.IsMasterClient)
+                if (sender == null || sender.IsMasterClient)
                 {
                     return true;
                 }
