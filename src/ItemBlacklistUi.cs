@@ -72,14 +72,14 @@ namespace PeakSentinel.Chinese
                 // sprites null instead of throwing.
                 var ui = context?.GetType().GetProperty("Ui", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(context);
                 var font = ui?.GetType().GetProperty("Font", BindingFlags.Instance | BindingFlags.Public)?.GetValue(ui) as TMP_FontAsset;
-                var card = SpriteOf(ui, "ButtonIdle");
+                var buttonSprite = SpriteOf(ui, "ButtonIdle");
 
                 // 找到「拦截作弊物品刷出」行（中文或英文同名项）并插在后面
-                var checkbox = page.GetComponentsInChildren<TMP_Text>(true)
+                var checkboxLabel = page.GetComponentsInChildren<TMP_Text>(true)
                     .FirstOrDefault(text => text.text != null &&
                         (text.text.Contains("拦截作弊物品刷出") ||
                          text.text.IndexOf("Block cheat item spawns", StringComparison.OrdinalIgnoreCase) >= 0));
-                var checkboxRow = checkbox == null ? null : checkbox.transform.parent;
+                var checkboxRow = checkboxLabel == null ? null : checkboxLabel.transform.parent;
                 // The new row has already been appended when this index is used, so the clamp lets
                 // it reach the last position. With a match at index i, it lands at i + 2, leaving
                 // one sibling between the matched row and the new one. With no match it goes just
@@ -99,7 +99,7 @@ namespace PeakSentinel.Chinese
                     toggleBox.preferredHeight = 36f;
                 }
 
-                var button = CreateButton(row.transform, Language.T("自选黑名单物品拦截", "Custom item blacklist"), 360f, font, card, () => Open(context, page));
+                var button = CreateButton(row.transform, Language.T("自选黑名单物品拦截", "Custom item blacklist"), 360f, font, buttonSprite, () => Open(context, page));
                 button.GetComponent<LayoutElement>().preferredWidth = 360f;
                 var notice = CreateLabel(row.transform,
                     Language.T("不勾选作弊物品拦截刷出只拦截黑名单物品", "With cheat-spawn blocking off, only blacklisted items are blocked"),
@@ -283,12 +283,12 @@ namespace PeakSentinel.Chinese
             foreach (var option in new[]
             {
                 (Language.T("黑名单", "Blacklist"), -1), (Language.T("全部", "All"), 0),
-                (Language.T("食物", "Food"), 2),
-                (Language.T("消耗品", "Consumable"), 4),
-                (Language.T("装备", "Equipment"), 8),
-                (Language.T("放置物", "Deployable"), 16),
-                (Language.T("神秘", "Mystical"), 32),
-                (Language.T("其他", "Other"), 64)
+                (Language.T("食物", "Food"), (int)BlacklistCategory.Food),
+                (Language.T("消耗品", "Consumable"), (int)BlacklistCategory.Consumable),
+                (Language.T("装备", "Equipment"), (int)BlacklistCategory.Equipment),
+                (Language.T("放置物", "Deployable"), (int)BlacklistCategory.Deployable),
+                (Language.T("神秘", "Mystical"), (int)BlacklistCategory.Mystical),
+                (Language.T("其他", "Other"), (int)BlacklistCategory.Other)
             })
             {
                 // Each button's closure gets its own category value.
